@@ -176,7 +176,7 @@ namespace CraftStudioLauncher
 			Label createAccountLabel = new Label(MenuScreen, Strings.CreateAccount, Anchor.Start);
 			createAccountLabel.ClickHandler = delegate(Label _label)
 			{
-				Process.Start("http://launcher.example/signup");
+				Process.Start(new ProcessStartInfo("http://launcher.example/signup") { UseShellExecute = true });
 			};
 			createAccountLabel.Underline = true;
 			createAccountLabel.Color = MenuScreen.Style.DefaultLinkColor;
@@ -485,7 +485,7 @@ namespace CraftStudioLauncher
 		{
 			try
 			{
-				Process.Start(_strFilepath);
+				Process.Start(new ProcessStartInfo(_strFilepath) { UseShellExecute = true });
 			}
 			catch (Exception e)
 			{
