@@ -1,0 +1,316 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading;
+using CraftStudioMasterCommon;
+using Lidgren.Network;
+using NuclearWinter.UI;
+using Xunit;
+
+namespace CraftStudioLauncher.Tests
+{
+	// One test a job of the launcher, through its own code as the program joins it
+	public class JobTests
+	{
+		#region Start
+		[Fact]
+		public void Start_UpgradesOlderDataAndClearsForgottenCredentials()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				string strOldData = Path.Combine(launcher.Home, ".config", "CraftStudio");
+				Directory.CreateDirectory(Path.Combine(strOldData, "ClientApp"));
+				Directory.CreateDirectory(Path.GetDirectoryName(launcher.DataPath));
+				Launcher.InstallPackage(Path.Combine(strOldData, "CraftStudioRuntime"), "CraftStudioRuntime");
+				using (BinaryWriter writer = new BinaryWriter(File.Create(Path.Combine(strOldData, "Login.cfg"))))
+				{
+					writer.Write("demo");
+					writer.Write("demo123");
+				}
+
+				launcher.Start();
+
+				Assert.False(Directory.Exists(strOldData));
+				Assert.True(Directory.Exists(Path.Combine(launcher.DataPath, "CraftStudioClient")));
+				Assert.False(Directory.Exists(Path.Combine(launcher.DataPath, "ClientApp")));
+				Assert.False(Directory.Exists(Path.Combine(launcher.DataPath, "CraftStudioRuntime")));
+				Assert.False(File.Exists(Path.Combine(launcher.DataPath, "Login.cfg")));
+				Authentication saved = new Authentication();
+				saved.ReadFromFile(Path.Combine(launcher.DataPath, "Auth.cfg"));
+				Assert.Equal(("demo", "demo123", false), (saved.Username, saved.Password, saved.RememberMe));
+				Assert.Equal("", launcher.Game.Authentication.Username);
+				Assert.True(launcher.OnLoginPage);
+				Assert.Equal("", launcher.Get<EditBox>("mUsernameEditBox").Text);
+			}
+		}
+
+		[Fact]
+		public void StartWithArguments_HandsThemToTheInstalledClient()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				string strClientPath = Path.Combine(launcher.DataPath, "CraftStudioClient");
+				Launcher.InstallPackage(strClientPath, "CraftStudioClient");
+
+				typeof(CraftStudioLauncher).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--open", "Project" } });
+
+				Assert.Equal("--open Project", Launcher.WaitForFile(Path.Combine(strClientPath, "args.txt")));
+			}
+		}
+		#endregion
+
+		#region Log in
+		[Fact]
+		public void LogIn_RightPassword_ChecksForUpdatesWithTheAccountTypeSent()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.StartMasterServer();
+				launcher.Start();
+
+				launcher.LogIn("de-m.o", "demo123");
+
+				Assert.Equal("demo", launcher.Game.Authentication.Username);
+				Assert.True(launcher.RunUntil(() => launcher.Game.Authentication.AccountType == UserAccountType.User));
+				Assert.True(launcher.OnConnectingPage);
+				Assert.Equal("Checking for updates...", launcher.Status);
+			}
+		}
+
+		[Fact]
+		public void LogIn_WrongPassword_ShowsTheErrorPopup()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.StartMasterServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "wrong");
+
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+				Assert.Equal(UserAccountType.NotLogged, launcher.Game.Authentication.AccountType);
+				launcher.Click(launcher.Button("Close"));
+				Assert.True(launcher.OnLoginPage);
+			}
+		}
+
+		[Fact]
+		public void LogIn_EmptyUsername_DoesNothing()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.Start();
+
+				launcher.Click(launcher.Button("Login"));
+				launcher.Game.RunOneFrame();
+
+				Assert.True(launcher.OnLoginPage);
+				Assert.Equal(NetPeerStatus.NotRunning, launcher.Get<MasterClient>("mMasterClient").Status);
+			}
+		}
+
+		[Fact]
+		public void LogIn_BadHostName_GivesInvalidHostname()
+		{
+			MasterClient client = new MasterClient();
+			string strMessage = null;
+			ManualResetEventSlim done = new ManualResetEventSlim();
+			client.DisconnectedHandler = delegate(MasterClient.DisconnectReason _reason, string _strMessage)
+			{
+				strMessage = _reason + ": " + _strMessage;
+				done.Set();
+			};
+
+			client.Connect("demo", "demo123", "nosuchhost.invalid", 4231);
+
+			Assert.True(done.Wait(20000));
+			Assert.Equal("CouldNotConnect: Invalid hostname", strMessage);
+			client.Disconnect();
+		}
+		#endregion
+
+		#region Remember me, user picture, create account
+		[Fact]
+		public void RememberMe_KeepsCredentialsToTheNextStart()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.Start();
+				launcher.LogIn("demo", "demo123", true);
+
+				launcher.Restart();
+
+				Assert.Equal("demo", launcher.Get<EditBox>("mUsernameEditBox").Text);
+				Assert.Equal("demo123", launcher.Get<EditBox>("mPasswordEditBox").Text);
+				Assert.Equal(CheckBoxState.Checked, launcher.Find<CheckBox>(_c => true).CheckState);
+			}
+		}
+
+		[Fact]
+		public void UserPicture_ShownOnLeavingTheUsernameField()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.StartWebServer();
+				launcher.Start();
+				MemoryStream png = new MemoryStream();
+				new Microsoft.Xna.Framework.Graphics.Texture2D(launcher.Game.GraphicsDevice, 3, 3).SaveAsPng(png, 3, 3);
+				launcher.WriteWebFile("users/demo/picture.png", png.ToArray());
+				Image picture = launcher.Get<Image>("mUserPictureImage");
+
+				launcher.Type("demo");
+				launcher.Screen.OnKeyPress(Microsoft.Xna.Framework.Input.Keys.Tab);
+				Assert.True(launcher.RunUntil(() => picture.Texture.Width == 3));
+
+				launcher.Click(launcher.Get<EditBox>("mUsernameEditBox"));
+				launcher.Type("nobody");
+				launcher.Screen.OnKeyPress(Microsoft.Xna.Framework.Input.Keys.Tab);
+				Assert.Same(launcher.Get<object>("mDefaultUserPicture"), picture.Texture);
+				launcher.RunUntil(() => false, 1000);
+				Assert.Same(launcher.Get<object>("mDefaultUserPicture"), picture.Texture);
+			}
+		}
+
+		[Fact]
+		public void CreateAccount_OpensTheSignupPage()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.Start();
+
+				launcher.Click(launcher.Find<Label>(_l => _l.Text == "Create account"));
+
+				Assert.Equal("http://launcher.example/signup", Launcher.WaitForFile(launcher.OpenedFile));
+			}
+		}
+		#endregion
+
+		#region Update and launch
+		// builds.json and the zips of the client, the XNA runtime and the server, as the launcher asks for them
+		static void ServePackages(Launcher _launcher)
+		{
+			string strVersion = Launcher.Version;
+			_launcher.WriteWebFile("builds.json", System.Text.Encoding.UTF8.GetBytes(
+				"{\"client\":\"" + strVersion + "\",\"xnaRuntime\":\"" + strVersion + "\",\"fnaRuntime\":\"" + strVersion + "\",\"webRuntime\":\"7\",\"server\":\"" + strVersion + "\"}"));
+			foreach (string strPackage in new[] { "CraftStudioClient/", "CraftStudioRuntime/XNA/", "CraftStudioServer/" })
+			{
+				string strName = strPackage.Substring(0, strPackage.IndexOf('/'));
+				string strSource = Path.Combine(_launcher.Home, "zip", strName + strVersion);
+				Launcher.InstallPackage(strSource, strName);
+				ZipFile.CreateFromDirectory(strSource, strSource + ".zip", CompressionLevel.Fastest, true);
+				_launcher.WriteWebFile("files/" + strPackage + strName + strVersion + ".zip", File.ReadAllBytes(strSource + ".zip"));
+				Directory.Delete(Path.GetDirectoryName(strSource), true);
+			}
+		}
+
+		static void InstallRuntimes(Launcher _launcher, params string[] _aPlatforms)
+		{
+			foreach (string strPlatform in _aPlatforms)
+				Launcher.InstallPackage(Path.Combine(_launcher.DataPath, "CraftStudioRuntime", strPlatform), "CraftStudioRuntime");
+			File.WriteAllText(Path.Combine(_launcher.DataPath, "CraftStudioRuntime", "Web", "version.txt"), "7");
+		}
+
+		[Fact]
+		public void Update_InstallsOutdatedPackagesKeepsProjectsAndStartsTheClient()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				InstallRuntimes(launcher, "FNA", "Web");
+				Directory.CreateDirectory(Path.Combine(launcher.DataPath, "CraftStudioServer", "Projects", "Game"));
+				ServePackages(launcher);
+				launcher.StartMasterServer();
+				launcher.StartWebServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+				launcher.Click(launcher.Button("Download update"));
+				Assert.True(launcher.RunUntil(() => launcher.Exited));
+
+				Assert.Equal("", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
+				Assert.True(File.Exists(Path.Combine(launcher.DataPath, "CraftStudioRuntime", "XNA", "CraftStudioRuntime.exe")));
+				Assert.True(File.Exists(Path.Combine(launcher.DataPath, "CraftStudioServer", "CraftStudioServer.exe")));
+				Assert.True(Directory.Exists(Path.Combine(launcher.DataPath, "CraftStudioServer", "Projects", "Game")));
+			}
+		}
+
+		[Fact]
+		public void Update_NothingDownloadedWhenAllVersionsMatch()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				InstallRuntimes(launcher, "XNA", "FNA", "Web");
+				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
+				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioServer"), "CraftStudioServer");
+				ServePackages(launcher);
+				launcher.StartMasterServer();
+				launcher.StartWebServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+
+				Assert.True(launcher.RunUntil(() => launcher.Exited));
+				Assert.Equal("", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
+				Assert.Contains("/builds.json", launcher.WebLog);
+				Assert.DoesNotContain("/files/", launcher.WebLog);
+			}
+		}
+
+		[Fact]
+		public void StartAnyway_WithoutMasterServer_StartsTheClientOffline()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null, 15000));
+				launcher.Click(launcher.Button("Start anyway"));
+
+				Assert.Equal("--start-offline", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
+				Assert.True(launcher.RunUntil(() => launcher.Exited));
+			}
+		}
+
+		[Fact]
+		public void LauncherUpdate_OnProtocolMismatch_OpensTheDownloadedInstaller()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.WriteWebFile("files/Linux/CraftStudio.deb", new byte[] { 1, 2, 3 });
+				launcher.StartMasterServer(12);
+				launcher.StartWebServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+				launcher.Click(launcher.Button("Install update"));
+
+				Assert.True(launcher.RunUntil(() => launcher.Exited));
+				string strInstaller = Launcher.WaitForFile(launcher.OpenedFile);
+				Assert.EndsWith(".deb", strInstaller);
+				Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(strInstaller));
+			}
+		}
+
+		[Fact]
+		public void Cancel_WhileConnecting_GoesBackToTheLoginPage()
+		{
+			using (Launcher launcher = new Launcher())
+			{
+				launcher.Start();
+				launcher.LogIn("demo", "demo123");
+				launcher.Game.RunOneFrame();
+				Assert.True(launcher.OnConnectingPage);
+
+				launcher.Click(launcher.Button("Cancel"));
+
+				Assert.True(launcher.OnLoginPage);
+				Assert.Equal(NetPeerStatus.NotRunning, launcher.Get<MasterClient>("mMasterClient").Status);
+			}
+		}
+		#endregion
+	}
+}
