@@ -17,7 +17,7 @@ namespace CraftStudioLauncher.Tests
 		[Fact]
 		public void Start_UpgradesOlderDataAndClearsForgottenCredentials()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				string strOldData = Path.Combine(launcher.Home, ".config", "CraftStudio");
 				Directory.CreateDirectory(Path.Combine(strOldData, "ClientApp"));
@@ -42,13 +42,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.Equal("", launcher.Game.Authentication.Username);
 				Assert.True(launcher.OnLoginPage);
 				Assert.Equal("", launcher.Get<EditBox>("mUsernameEditBox").Text);
-			}
+			});
 		}
 
 		[Fact]
 		public void StartWithArguments_HandsThemToTheInstalledClient()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				string strClientPath = Path.Combine(launcher.DataPath, "CraftStudioClient");
 				Launcher.InstallPackage(strClientPath, "CraftStudioClient");
@@ -56,7 +56,7 @@ namespace CraftStudioLauncher.Tests
 				typeof(CraftStudioLauncher).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--open", "Project" } });
 
 				Assert.Equal("--open Project", Launcher.WaitForFile(Path.Combine(strClientPath, "args.txt")));
-			}
+			});
 		}
 		#endregion
 
@@ -64,7 +64,7 @@ namespace CraftStudioLauncher.Tests
 		[Fact]
 		public void LogIn_RightPassword_ChecksForUpdatesWithTheAccountTypeSent()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.StartMasterServer();
 				launcher.Start();
@@ -75,13 +75,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.True(launcher.RunUntil(() => launcher.Game.Authentication.AccountType == UserAccountType.User));
 				Assert.True(launcher.OnConnectingPage);
 				Assert.Equal("Checking for updates...", launcher.Status);
-			}
+			});
 		}
 
 		[Fact]
 		public void LogIn_WrongPassword_ShowsTheErrorPopup()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.StartMasterServer();
 				launcher.Start();
@@ -92,13 +92,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.Equal(UserAccountType.NotLogged, launcher.Game.Authentication.AccountType);
 				launcher.Click(launcher.Button("Close"));
 				Assert.True(launcher.OnLoginPage);
-			}
+			});
 		}
 
 		[Fact]
 		public void LogIn_EmptyUsername_DoesNothing()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.Start();
 
@@ -107,7 +107,7 @@ namespace CraftStudioLauncher.Tests
 
 				Assert.True(launcher.OnLoginPage);
 				Assert.Equal(NetPeerStatus.NotRunning, launcher.Get<MasterClient>("mMasterClient").Status);
-			}
+			});
 		}
 
 		[Fact]
@@ -134,7 +134,7 @@ namespace CraftStudioLauncher.Tests
 		[Fact]
 		public void RememberMe_KeepsCredentialsToTheNextStart()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.Start();
 				launcher.LogIn("demo", "demo123", true);
@@ -144,13 +144,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.Equal("demo", launcher.Get<EditBox>("mUsernameEditBox").Text);
 				Assert.Equal("demo123", launcher.Get<EditBox>("mPasswordEditBox").Text);
 				Assert.Equal(CheckBoxState.Checked, launcher.Find<CheckBox>(_c => true).CheckState);
-			}
+			});
 		}
 
 		[Fact]
 		public void UserPicture_ShownOnLeavingTheUsernameField()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.StartWebServer();
 				launcher.Start();
@@ -169,20 +169,20 @@ namespace CraftStudioLauncher.Tests
 				Assert.Same(launcher.Get<object>("mDefaultUserPicture"), picture.Texture);
 				launcher.RunUntil(() => false, 1000);
 				Assert.Same(launcher.Get<object>("mDefaultUserPicture"), picture.Texture);
-			}
+			});
 		}
 
 		[Fact]
 		public void CreateAccount_OpensTheSignupPage()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.Start();
 
 				launcher.Click(launcher.Find<Label>(_l => _l.Text == "Create account"));
 
 				Assert.Equal("http://launcher.example/signup", Launcher.WaitForFile(launcher.OpenedFile));
-			}
+			});
 		}
 		#endregion
 
@@ -214,7 +214,7 @@ namespace CraftStudioLauncher.Tests
 		[Fact]
 		public void Update_InstallsOutdatedPackagesKeepsProjectsAndStartsTheClient()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				InstallRuntimes(launcher, "FNA", "Web");
 				Directory.CreateDirectory(Path.Combine(launcher.DataPath, "CraftStudioServer", "Projects", "Game"));
@@ -232,13 +232,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.True(File.Exists(Path.Combine(launcher.DataPath, "CraftStudioRuntime", "XNA", "CraftStudioRuntime.exe")));
 				Assert.True(File.Exists(Path.Combine(launcher.DataPath, "CraftStudioServer", "CraftStudioServer.exe")));
 				Assert.True(Directory.Exists(Path.Combine(launcher.DataPath, "CraftStudioServer", "Projects", "Game")));
-			}
+			});
 		}
 
 		[Fact]
 		public void Update_NothingDownloadedWhenAllVersionsMatch()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				InstallRuntimes(launcher, "XNA", "FNA", "Web");
 				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
@@ -254,13 +254,13 @@ namespace CraftStudioLauncher.Tests
 				Assert.Equal("", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
 				Assert.Contains("/builds.json", launcher.WebLog);
 				Assert.DoesNotContain("/files/", launcher.WebLog);
-			}
+			});
 		}
 
 		[Fact]
 		public void StartAnyway_WithoutMasterServer_StartsTheClientOffline()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
 				launcher.Start();
@@ -271,13 +271,13 @@ namespace CraftStudioLauncher.Tests
 
 				Assert.Equal("--start-offline", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
 				Assert.True(launcher.RunUntil(() => launcher.Exited));
-			}
+			});
 		}
 
 		[Fact]
 		public void LauncherUpdate_OnProtocolMismatch_OpensTheDownloadedInstaller()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.WriteWebFile("files/Linux/CraftStudio.deb", new byte[] { 1, 2, 3 });
 				launcher.StartMasterServer(12);
@@ -292,13 +292,13 @@ namespace CraftStudioLauncher.Tests
 				string strInstaller = Launcher.WaitForFile(launcher.OpenedFile);
 				Assert.EndsWith(".deb", strInstaller);
 				Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(strInstaller));
-			}
+			});
 		}
 
 		[Fact]
 		public void Cancel_WhileConnecting_GoesBackToTheLoginPage()
 		{
-			using (Launcher launcher = new Launcher())
+			Launcher.Run(delegate(Launcher launcher)
 			{
 				launcher.Start();
 				launcher.LogIn("demo", "demo123");
@@ -309,7 +309,7 @@ namespace CraftStudioLauncher.Tests
 
 				Assert.True(launcher.OnLoginPage);
 				Assert.Equal(NetPeerStatus.NotRunning, launcher.Get<MasterClient>("mMasterClient").Status);
-			}
+			});
 		}
 		#endregion
 	}

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using NuclearWinter.UI;
@@ -24,8 +26,48 @@ namespace CraftStudioLauncher.Tests
 		public string WebLog = "";
 		List<Process> mlProcesses = new List<Process>();
 		SynchronizationContext mTestContext = SynchronizationContext.Current;
+		TextWriter mTestError = Console.Error;
 
-		public Launcher()
+		#region The game thread
+		// MonoGame keeps to the thread of the first game: every test's launcher runs on this one
+		static readonly BlockingCollection<Action> sGameThreadQueue = StartGameThread();
+
+		static BlockingCollection<Action> StartGameThread()
+		{
+			BlockingCollection<Action> queue = new BlockingCollection<Action>();
+			// and libGL stays loaded between games: SDL unloading and loading it again leaves MonoGame's GL calls dangling
+			System.Runtime.InteropServices.NativeLibrary.Load("libGL.so.1");
+			new Thread(delegate()
+			{
+				foreach (Action action in queue.GetConsumingEnumerable())
+					action();
+			}) { IsBackground = true }.Start();
+			return queue;
+		}
+
+		public static void Run(Action<Launcher> _test)
+		{
+			ExceptionDispatchInfo error = null;
+			ManualResetEventSlim done = new ManualResetEventSlim();
+			sGameThreadQueue.Add(delegate()
+			{
+				try
+				{
+					using (Launcher launcher = new Launcher())
+						_test(launcher);
+				}
+				catch (Exception e)
+				{
+					error = ExceptionDispatchInfo.Capture(e);
+				}
+				done.Set();
+			});
+			done.Wait();
+			error?.Throw();
+		}
+		#endregion
+
+		Launcher()
 		{
 			Home = Directory.CreateTempSubdirectory("launcher").FullName;
 			DataPath = Path.Combine(Home, ".local", "share", "CraftStudio");
@@ -40,8 +82,15 @@ namespace CraftStudioLauncher.Tests
 		}
 
 		#region Game
+		// The launcher's error box blocks until dismissed: a test fails instead, at the line the box writes first
+		class ErrorBoxWriter : StringWriter
+		{
+			public override void WriteLine(string _strValue) => throw new Xunit.Sdk.XunitException("Error box: " + _strValue);
+		}
+
 		public void Start()
 		{
+			Console.SetError(new ErrorBoxWriter());
 			Game = new CraftStudioLauncher();
 			Game.Exiting += delegate { Exited = true; };
 			Game.RunOneFrame();
@@ -201,6 +250,7 @@ namespace CraftStudioLauncher.Tests
 			}
 			Game?.Dispose();
 			SynchronizationContext.SetSynchronizationContext(mTestContext);
+			Console.SetError(mTestError);
 		}
 	}
 }
