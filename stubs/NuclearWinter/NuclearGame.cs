@@ -25,7 +25,8 @@ namespace NuclearWinter
 			public void RunPending()
 			{
 				Action action;
-				for (int i = mQueue.Count; i > 0 && mQueue.TryDequeue(out action); i--) action();
+				for (int i = mQueue.Count; i > 0 && mQueue.TryDequeue(out action); i--)
+					action();
 			}
 		}
 
@@ -39,7 +40,8 @@ namespace NuclearWinter
 		{
 			get
 			{
-				if (OperatingSystem.IsWindows()) return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+				if (OperatingSystem.IsWindows())
+					return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 				string strXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 				return string.IsNullOrEmpty(strXdg) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share") : strXdg;
 			}

@@ -45,7 +45,10 @@ namespace NuclearWinter.UI
 	{
 		public int Top, Right, Bottom, Left;
 
-		public Box(int _iAll) { Top = Right = Bottom = Left = _iAll; }
+		public Box(int _iAll)
+		{
+			Top = Right = Bottom = Left = _iAll;
+		}
 
 		public int Horizontal => Left + Right;
 		public int Vertical => Top + Bottom;
@@ -105,7 +108,8 @@ namespace NuclearWinter.UI
 		public void Focus(Widget _widget)
 		{
 			// While a popup is open, focus outside it is given when it closes
-			if (Popup != null && !Popup.Buttons.Contains(_widget)) Popup.FocusAfterClose = _widget;
+			if (Popup != null && !Popup.Buttons.Contains(_widget))
+				Popup.FocusAfterClose = _widget;
 			else if (_widget != FocusedWidget)
 			{
 				Widget oldFocus = FocusedWidget;
@@ -132,24 +136,31 @@ namespace NuclearWinter.UI
 		public void OnMouseDown(Point _point)
 		{
 			PressedWidget = HoveredWidget = Pick(_point);
-			if (PressedWidget != null && PressedWidget.CanFocus) Focus(PressedWidget);
+			if (PressedWidget != null && PressedWidget.CanFocus)
+				Focus(PressedWidget);
 		}
 
 		public void OnMouseUp(Point _point)
 		{
 			Widget pressed = PressedWidget;
 			PressedWidget = null;
-			if (pressed != null && Pick(_point) == pressed) pressed.OnClick();
+			if (pressed != null && Pick(_point) == pressed)
+				pressed.OnClick();
 		}
 
 		public void OnTextEntered(char _char) => FocusedWidget?.OnTextEntered(_char);
 
 		public void OnKeyPress(Keys _key)
 		{
-			if (_key != Keys.Tab) { FocusedWidget?.OnKeyPress(_key); return; }
+			if (_key != Keys.Tab)
+			{
+				FocusedWidget?.OnKeyPress(_key);
+				return;
+			}
 			List<Widget> lWidgets = new List<Widget>();
 			Top.CollectFocusable(lWidgets);
-			if (lWidgets.Count > 0) Focus(lWidgets[(lWidgets.IndexOf(FocusedWidget) + 1) % lWidgets.Count]);
+			if (lWidgets.Count > 0)
+				Focus(lWidgets[(lWidgets.IndexOf(FocusedWidget) + 1) % lWidgets.Count]);
 		}
 		#endregion
 
@@ -181,7 +192,8 @@ namespace NuclearWinter.UI
 			int[] aiDstX = { _rect.Left, _rect.Left + c, _rect.Right - c, _rect.Right }, aiDstY = { _rect.Top, _rect.Top + c, _rect.Bottom - c, _rect.Bottom };
 			foreach (Texture2D tex in _aTextures)
 			{
-				if (tex == null) continue;
+				if (tex == null)
+					continue;
 				int[] aiSrcX = { 0, _iCornerSize, tex.Width - _iCornerSize, tex.Width }, aiSrcY = { 0, _iCornerSize, tex.Height - _iCornerSize, tex.Height };
 				for (int i = 0; i < 9; i++)
 				{
@@ -220,7 +232,11 @@ namespace NuclearWinter.UI
 			MenuScreen = new Screen(_game, _style);
 			MessagePopup = new MessagePopup(MenuScreen);
 			// Backspace, Tab, Enter... come as KeyDown and also as control characters: keys are taken from KeyDown only
-			Game.Window.TextInput += (_sender, _e) => { if (!char.IsControl(_e.Character)) MenuScreen.OnTextEntered(_e.Character); };
+			Game.Window.TextInput += (_sender, _e) =>
+			{
+				if (!char.IsControl(_e.Character))
+					MenuScreen.OnTextEntered(_e.Character);
+			};
 			Game.Window.KeyDown += (_sender, _e) => MenuScreen.OnKeyPress(_e.Key);
 		}
 
@@ -230,11 +246,14 @@ namespace NuclearWinter.UI
 			int iX, iY;
 			bool bDown = (SDL.SDL_GetMouseState(out iX, out iY) & SDL.SDL_BUTTON_LMASK) != 0;
 			Point mouse = new Point(iX, iY);
-			if (mouse != mPreviousMouse) MenuScreen.OnMouseMove(mouse);
+			if (mouse != mPreviousMouse)
+				MenuScreen.OnMouseMove(mouse);
 			if (bDown != mbPreviousMouseDown)
 			{
-				if (bDown) MenuScreen.OnMouseDown(mouse);
-				else MenuScreen.OnMouseUp(mouse);
+				if (bDown)
+					MenuScreen.OnMouseDown(mouse);
+				else
+					MenuScreen.OnMouseUp(mouse);
 			}
 			mPreviousMouse = mouse;
 			mbPreviousMouseDown = bDown;

@@ -22,18 +22,41 @@ namespace NuclearWinter.UI
 		protected Style Style => Screen.Style;
 		protected Rectangle InnerRect => Padding.Shrink(LayoutRect);
 
-		protected Widget(Screen _screen) { Screen = _screen; }
+		protected Widget(Screen _screen)
+		{
+			Screen = _screen;
+		}
 
 		public virtual void Layout(Rectangle _rect) => LayoutRect = AnchoredRect.Apply(_rect);
 		public virtual Widget HitTest(Point _point) => LayoutRect.Contains(_point) ? this : null;
-		public virtual void CollectFocusable(List<Widget> _lWidgets) { if (CanFocus) _lWidgets.Add(this); }
-		public virtual void Update(float _fElapsedTime) { }
-		public virtual void Draw() { }
-		public virtual void OnClick() { }
-		public virtual void OnFocus() { }
-		public virtual void OnBlur() { }
-		public virtual void OnTextEntered(char _char) { }
-		public virtual void OnKeyPress(Keys _key) { if (_key == Keys.Enter) OnClick(); }
+		public virtual void CollectFocusable(List<Widget> _lWidgets)
+		{
+			if (CanFocus)
+				_lWidgets.Add(this);
+		}
+		public virtual void Update(float _fElapsedTime)
+		{
+		}
+		public virtual void Draw()
+		{
+		}
+		public virtual void OnClick()
+		{
+		}
+		public virtual void OnFocus()
+		{
+		}
+		public virtual void OnBlur()
+		{
+		}
+		public virtual void OnTextEntered(char _char)
+		{
+		}
+		public virtual void OnKeyPress(Keys _key)
+		{
+			if (_key == Keys.Enter)
+				OnClick();
+		}
 	}
 
 	#region Containers
@@ -42,7 +65,9 @@ namespace NuclearWinter.UI
 		protected List<Widget> mlChildren = new List<Widget>();
 		public IReadOnlyList<Widget> Children => mlChildren;
 
-		public Group(Screen _screen) : base(_screen) { }
+		public Group(Screen _screen) : base(_screen)
+		{
+		}
 
 		public void AddChild(Widget _widget) => mlChildren.Add(_widget);
 		public virtual void Clear() => mlChildren.Clear();
@@ -50,7 +75,8 @@ namespace NuclearWinter.UI
 		public override void Layout(Rectangle _rect)
 		{
 			base.Layout(_rect);
-			foreach (Widget child in mlChildren) child.Layout(InnerRect);
+			foreach (Widget child in mlChildren)
+				child.Layout(InnerRect);
 		}
 
 		public override Widget HitTest(Point _point)
@@ -58,14 +84,27 @@ namespace NuclearWinter.UI
 			for (int i = mlChildren.Count - 1; i >= 0; i--)
 			{
 				Widget hit = mlChildren[i].HitTest(_point);
-				if (hit != null) return hit;
+				if (hit != null)
+					return hit;
 			}
 			return null;
 		}
 
-		public override void CollectFocusable(List<Widget> _lWidgets) { foreach (Widget child in mlChildren) child.CollectFocusable(_lWidgets); }
-		public override void Update(float _fElapsedTime) { foreach (Widget child in mlChildren.ToArray()) child.Update(_fElapsedTime); }
-		public override void Draw() { foreach (Widget child in mlChildren) child.Draw(); }
+		public override void CollectFocusable(List<Widget> _lWidgets)
+		{
+			foreach (Widget child in mlChildren)
+				child.CollectFocusable(_lWidgets);
+		}
+		public override void Update(float _fElapsedTime)
+		{
+			foreach (Widget child in mlChildren.ToArray())
+				child.Update(_fElapsedTime);
+		}
+		public override void Draw()
+		{
+			foreach (Widget child in mlChildren)
+				child.Draw();
+		}
 	}
 
 	public class Panel : Group
@@ -104,7 +143,8 @@ namespace NuclearWinter.UI
 		public void AddChild(Widget _widget, bool _bExpand)
 		{
 			AddChild(_widget);
-			if (_bExpand) mExpanding.Add(_widget);
+			if (_bExpand)
+				mExpanding.Add(_widget);
 		}
 
 		public override void Clear()
@@ -120,13 +160,16 @@ namespace NuclearWinter.UI
 			bool bHorizontal = mOrientation == Orientation.Horizontal;
 			Func<Widget, int> getSize = _child => bHorizontal ? _child.ContentWidth : _child.ContentHeight;
 			int iFree = (bHorizontal ? inner.Width : inner.Height) - miSpacing * Math.Max(0, mlChildren.Count - 1);
-			foreach (Widget child in mlChildren) if (!mExpanding.Contains(child)) iFree -= getSize(child);
+			foreach (Widget child in mlChildren)
+				if (!mExpanding.Contains(child))
+					iFree -= getSize(child);
 			int iPos = (bHorizontal ? inner.X : inner.Y) + (mExpanding.Count > 0 || mAnchor == Anchor.Start ? 0 : mAnchor == Anchor.Center ? iFree / 2 : iFree);
 			int iExpandLeft = mExpanding.Count;
 			foreach (Widget child in mlChildren)
 			{
 				int iSize = mExpanding.Contains(child) ? Math.Max(0, iFree / iExpandLeft--) : getSize(child);
-				if (mExpanding.Contains(child)) iFree -= iSize;
+				if (mExpanding.Contains(child))
+					iFree -= iSize;
 				child.Layout(bHorizontal ? new Rectangle(iPos, inner.Y, iSize, inner.Height) : new Rectangle(inner.X, iPos, inner.Width, iSize));
 				iPos += iSize + miSpacing;
 			}
@@ -150,8 +193,10 @@ namespace NuclearWinter.UI
 
 		public override void Draw()
 		{
-			if (Stretch) Screen.SpriteBatch.Draw(Texture, InnerRect, Color.White);
-			else Screen.DrawCentered(Texture, InnerRect.Center);
+			if (Stretch)
+				Screen.SpriteBatch.Draw(Texture, InnerRect, Color.White);
+			else
+				Screen.DrawCentered(Texture, InnerRect.Center);
 		}
 	}
 
@@ -175,7 +220,9 @@ namespace NuclearWinter.UI
 			Padding = Style.LabelPadding;
 		}
 
-		public Label(Screen _screen, string _strText, Anchor _anchor) : this(_screen, _strText, _anchor, _screen.Style.DefaultTextColor) { }
+		public Label(Screen _screen, string _strText, Anchor _anchor) : this(_screen, _strText, _anchor, _screen.Style.DefaultTextColor)
+		{
+		}
 
 		public override void OnClick() => ClickHandler?.Invoke(this);
 
@@ -185,7 +232,8 @@ namespace NuclearWinter.UI
 			int iWidth = Font.Measure(Text);
 			int iX = Anchor == Anchor.Start ? inner.X : Anchor == Anchor.Center ? inner.Center.X - iWidth / 2 : inner.Right - iWidth;
 			Screen.DrawText(Font, Text, iX, inner.Center.Y, Color);
-			if (Underline) Screen.Fill(new Rectangle(iX, inner.Center.Y + Font.LineHeight / 2, iWidth, 1), Color);
+			if (Underline)
+				Screen.Fill(new Rectangle(iX, inner.Center.Y + Font.LineHeight / 2, iWidth, 1), Color);
 		}
 	}
 
@@ -254,7 +302,10 @@ namespace NuclearWinter.UI
 		public override int ContentWidth => Texture.Width;
 		public override int ContentHeight => Texture.Height;
 
-		public SpinningWheel(Screen _screen, Texture2D _texture) : base(_screen) { Texture = _texture; }
+		public SpinningWheel(Screen _screen, Texture2D _texture) : base(_screen)
+		{
+			Texture = _texture;
+		}
 
 		public override void Update(float _fElapsedTime) => mfAngle = (mfAngle + _fElapsedTime * MathHelper.TwoPi) % MathHelper.TwoPi;
 
@@ -286,7 +337,12 @@ namespace NuclearWinter.UI
 		public string Text
 		{
 			get => mstrText;
-			set { mstrText = value ?? ""; miCaret = mstrText.Length; miSelectionAnchor = -1; }
+			set
+			{
+				mstrText = value ?? "";
+				miCaret = mstrText.Length;
+				miSelectionAnchor = -1;
+			}
 		}
 		#endregion
 
@@ -319,7 +375,8 @@ namespace NuclearWinter.UI
 
 		public override void OnTextEntered(char _char)
 		{
-			if (TextEnteredHandler != null && !TextEnteredHandler(_char)) return;
+			if (TextEnteredHandler != null && !TextEnteredHandler(_char))
+				return;
 			DeleteSelection();
 			mstrText = mstrText.Insert(miCaret++, _char.ToString());
 		}
@@ -329,14 +386,33 @@ namespace NuclearWinter.UI
 			bool bSelection = SelectionStart != SelectionEnd;
 			switch (_key)
 			{
-				case Keys.Back: if (!bSelection && miCaret > 0) miSelectionAnchor = miCaret - 1; DeleteSelection(); break;
-				case Keys.Delete: if (!bSelection && miCaret < mstrText.Length) miSelectionAnchor = miCaret + 1; DeleteSelection(); break;
-				case Keys.Left: miCaret = bSelection ? SelectionStart : Math.Max(0, miCaret - 1); break;
-				case Keys.Right: miCaret = bSelection ? SelectionEnd : Math.Min(mstrText.Length, miCaret + 1); break;
-				case Keys.Home: miCaret = 0; break;
-				case Keys.End: miCaret = mstrText.Length; break;
-				case Keys.Enter: ValidateHandler?.Invoke(this); return;
-				default: return;
+				case Keys.Back:
+					if (!bSelection && miCaret > 0)
+						miSelectionAnchor = miCaret - 1;
+					DeleteSelection();
+					break;
+				case Keys.Delete:
+					if (!bSelection && miCaret < mstrText.Length)
+						miSelectionAnchor = miCaret + 1;
+					DeleteSelection();
+					break;
+				case Keys.Left:
+					miCaret = bSelection ? SelectionStart : Math.Max(0, miCaret - 1);
+					break;
+				case Keys.Right:
+					miCaret = bSelection ? SelectionEnd : Math.Min(mstrText.Length, miCaret + 1);
+					break;
+				case Keys.Home:
+					miCaret = 0;
+					break;
+				case Keys.End:
+					miCaret = mstrText.Length;
+					break;
+				case Keys.Enter:
+					ValidateHandler?.Invoke(this);
+					return;
+				default:
+					return;
 			}
 			miSelectionAnchor = -1;
 		}
@@ -347,16 +423,19 @@ namespace NuclearWinter.UI
 			Screen.DrawBox(LayoutRect, Style.EditBoxCornerSize, Style.EditBoxFrame, IsHovered ? Style.EditBoxHoverOverlay : null);
 			Rectangle inner = InnerRect;
 			UIFont font = Style.MediumFont;
-			if (mstrText.Length == 0) Screen.DrawText(font, PlaceholderText, inner.X, inner.Center.Y, TextColor * 0.5f);
+			if (mstrText.Length == 0)
+				Screen.DrawText(font, PlaceholderText, inner.X, inner.Center.Y, TextColor * 0.5f);
 			string strShown = PasswordChar != '\0' ? new string(PasswordChar, mstrText.Length) : mstrText;
 			// Text too wide for the box shows its end
 			int iFirst = 0;
-			while (iFirst < strShown.Length && font.Measure(strShown.Substring(iFirst)) > inner.Width) iFirst++;
+			while (iFirst < strShown.Length && font.Measure(strShown.Substring(iFirst)) > inner.Width)
+				iFirst++;
 			Func<int, int> getX = _iIndex => inner.X + font.Measure(strShown.Substring(iFirst, Math.Max(_iIndex, iFirst) - iFirst));
 			int iTop = inner.Center.Y - font.LineHeight / 2;
 			Screen.Fill(new Rectangle(getX(SelectionStart), iTop, getX(SelectionEnd) - getX(SelectionStart), font.LineHeight), new Color(80, 140, 230) * 0.5f);
 			Screen.DrawText(font, strShown.Substring(iFirst), inner.X, inner.Center.Y, TextColor);
-			if (IsFocused) Screen.Fill(new Rectangle(getX(miCaret), iTop, 2, font.LineHeight), TextColor);
+			if (IsFocused)
+				Screen.Fill(new Rectangle(getX(miCaret), iTop, 2, font.LineHeight), TextColor);
 		}
 	}
 
@@ -388,7 +467,8 @@ namespace NuclearWinter.UI
 			foreach (bool bValue in new[] { true, false })
 			{
 				string strLabel = bValue ? _strConfirmLabel : _strCancelLabel;
-				if (strLabel != null) mButtonGroup.AddChild(new Button(Screen, strLabel, _button => { Close(); _callback?.Invoke(bValue); }));
+				if (strLabel != null)
+					mButtonGroup.AddChild(new Button(Screen, strLabel, _button => { Close(); _callback?.Invoke(bValue); }));
 			}
 		}
 
@@ -400,14 +480,16 @@ namespace NuclearWinter.UI
 		public void Open(int _iWidth, int _iHeight)
 		{
 			AnchoredRect = AnchoredRect.CreateCentered(_iWidth, _iHeight);
-			if (!IsOpen) FocusAfterClose = Screen.FocusedWidget;
+			if (!IsOpen)
+				FocusAfterClose = Screen.FocusedWidget;
 			Screen.Popup = this;
 			Screen.Focus(Buttons[0]);
 		}
 
 		public void Close()
 		{
-			if (!IsOpen) return;
+			if (!IsOpen)
+				return;
 			Screen.Popup = null;
 			Screen.Focus(FocusAfterClose);
 		}
