@@ -79,6 +79,21 @@ namespace CraftStudioLauncher.Tests
 		}
 
 		[Fact]
+		public void LogIn_Protocol10_IsTakenAs11()
+		{
+			Launcher.Run(delegate(Launcher launcher)
+			{
+				launcher.StartMasterServer(10);
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+
+				Assert.True(launcher.RunUntil(() => launcher.Game.Authentication.AccountType == UserAccountType.User));
+				Assert.Null(launcher.Popup);
+			});
+		}
+
+		[Fact]
 		public void LogIn_WrongPassword_ShowsTheErrorPopup()
 		{
 			Launcher.Run(delegate(Launcher launcher)
@@ -253,6 +268,46 @@ namespace CraftStudioLauncher.Tests
 				Assert.True(launcher.RunUntil(() => launcher.Exited));
 				Assert.Equal("", Launcher.WaitForFile(Path.Combine(launcher.DataPath, "CraftStudioClient", "args.txt")));
 				Assert.Contains("/builds.json", launcher.WebLog);
+				Assert.DoesNotContain("/files/", launcher.WebLog);
+			});
+		}
+
+		[Fact]
+		public void Update_InvalidBuildsJson_ShowsTheErrorPopup()
+		{
+			Launcher.Run(delegate(Launcher launcher)
+			{
+				launcher.WriteWebFile("builds.json", new byte[] { (byte)'<' });
+				launcher.StartMasterServer();
+				launcher.StartWebServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+				launcher.Click(launcher.Button("Close"));
+				Assert.True(launcher.OnLoginPage);
+			});
+		}
+
+		[Fact]
+		public void Update_ServerUpdateNotNow_StartsTheClientWithoutIt()
+		{
+			Launcher.Run(delegate(Launcher launcher)
+			{
+				InstallRuntimes(launcher, "XNA", "FNA", "Web");
+				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
+				Directory.CreateDirectory(Path.Combine(launcher.DataPath, "CraftStudioServer"));
+				ServePackages(launcher);
+				launcher.StartMasterServer();
+				launcher.StartWebServer();
+				launcher.Start();
+
+				launcher.LogIn("demo", "demo123");
+				Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+				launcher.Click(launcher.Button("Not now"));
+
+				Assert.True(launcher.RunUntil(() => launcher.Exited));
 				Assert.DoesNotContain("/files/", launcher.WebLog);
 			});
 		}
