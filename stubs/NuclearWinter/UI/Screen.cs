@@ -167,7 +167,6 @@ namespace NuclearWinter.UI
 		#region Update and draw
 		public void Update(float _fElapsedTime)
 		{
-			Layout();
 			Root.Update(_fElapsedTime);
 			Popup?.Update(_fElapsedTime);
 		}
