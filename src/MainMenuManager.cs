@@ -215,6 +215,11 @@ namespace CraftStudioLauncher
 			mCancelButton.ClickHandler = delegate(Button _button)
 			{
 				mMasterClient.Reset();
+				if (mLatestPackageVersionsClient != null)
+				{
+					mLatestPackageVersionsClient.CancelAsync();
+					mLatestPackageVersionsClient = null;
+				}
 				if (mWebClient != null && mWebClient.IsBusy)
 				{
 					mWebClient.CancelAsync();
@@ -249,7 +254,7 @@ namespace CraftStudioLauncher
 
 				UserAccount.GetPicture(strUsername, delegate(byte[] _buffer)
 				{
-					if (_buffer != null)
+					if (_buffer != null && strUsername == mstrLastRequestedPictureUsername)
 					{
 						mUserPictureImage.Texture = Texture2D.FromStream(Game.GraphicsDevice, new MemoryStream(_buffer));
 					}
@@ -324,12 +329,12 @@ namespace CraftStudioLauncher
 				{
 					case MasterClient.DisconnectReason.CouldNotConnect:
 					{
-						string strErrorMsg = Strings.CouldNotConnect;
+						string strErrorMsg = _strMessage;
 						if (mstrLocalClientVersion != "")
 						{
-							strErrorMsg = Strings.CouldNotConnectStartAnyway;
+							strErrorMsg = string.Format(Strings.CouldNotConnectStartAnyway, _strMessage);
 						}
-						SetupError(string.Format(strErrorMsg, _strMessage));
+						SetupError(strErrorMsg);
 						break;
 					}
 					case MasterClient.DisconnectReason.ProtocolVersionMismatch:
@@ -729,6 +734,10 @@ namespace CraftStudioLauncher
 			}
 			catch (Exception e)
 			{
+				if (strTempDirectory != null)
+				{
+					Directory.Move(strTempDirectory, strProjectsPath);
+				}
 				OnServerUpdateFailed(e);
 				return;
 			}

@@ -19,7 +19,6 @@ namespace CraftStudioLauncher
 		{
 			if (args.Length > 0)
 			{
-				String argStrings = String.Join(" ", args);
 				String exePath = Path.Combine(NuclearWinter.NuclearGame.ApplicationDataFolderPath, "CraftStudio", "CraftStudioClient", "CraftStudioClient");
 				if (SDL.SDL_GetPlatform() == "Windows")
 				{
@@ -31,7 +30,7 @@ namespace CraftStudioLauncher
 					// Just run a chmod, silly but effective.
 					Process.Start("chmod", "u+x \"" + exePath + "\"").WaitForExit();
 				}
-				Process.Start(exePath, argStrings);
+				Process.Start(exePath, args);
 			}
 			else
 			{

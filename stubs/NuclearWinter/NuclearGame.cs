@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -45,6 +46,12 @@ namespace NuclearWinter
 				string strXdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 				return string.IsNullOrEmpty(strXdg) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share") : strXdg;
 			}
+		}
+
+		// The SDL2 bindings call the SDL that MonoGame loads (its own on x64, the system's elsewhere): one mouse state, one window
+		static NuclearGame()
+		{
+			NativeLibrary.SetDllImportResolver(typeof(SDL).Assembly, (_strName, _assembly, _path) => NativeLibrary.Load("libSDL2-2.0.so.0", typeof(Game).Assembly, null));
 		}
 
 		public NuclearGame(bool _bFullScreen)

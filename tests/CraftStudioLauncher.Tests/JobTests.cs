@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using CraftStudioMasterCommon;
 using Lidgren.Network;
 using NuclearWinter.UI;
@@ -53,9 +55,9 @@ namespace CraftStudioLauncher.Tests
 				string strClientPath = Path.Combine(launcher.DataPath, "CraftStudioClient");
 				Launcher.InstallPackage(strClientPath, "CraftStudioClient");
 
-				typeof(CraftStudioLauncher).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--open", "Project" } });
+				typeof(CraftStudioLauncher).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--open", "My Project" } });
 
-				Assert.Equal("--open Project", Launcher.WaitForFile(Path.Combine(strClientPath, "args.txt")));
+				Assert.Equal("--open\nMy Project", Launcher.WaitForFile(Path.Combine(strClientPath, "args.txt")));
 			});
 		}
 		#endregion
@@ -313,6 +315,39 @@ namespace CraftStudioLauncher.Tests
 		}
 
 		[Fact]
+		public void Update_OldServerNotDeleted_PutsItsProjectsBack()
+		{
+			Launcher.Run(delegate(Launcher launcher)
+			{
+				InstallRuntimes(launcher, "XNA", "FNA", "Web");
+				Launcher.InstallPackage(Path.Combine(launcher.DataPath, "CraftStudioClient"), "CraftStudioClient");
+				string strServerPath = Path.Combine(launcher.DataPath, "CraftStudioServer");
+				Directory.CreateDirectory(Path.Combine(strServerPath, "Projects", "Game"));
+				// A file that even root can't delete
+				string strLocked = Path.Combine(strServerPath, "Locked");
+				File.WriteAllText(strLocked, "");
+				System.Diagnostics.Process.Start("chattr", "+i " + strLocked).WaitForExit();
+				ServePackages(launcher);
+				launcher.StartMasterServer();
+				launcher.StartWebServer();
+				launcher.Start();
+
+				try
+				{
+					launcher.LogIn("demo", "demo123");
+					Assert.True(launcher.RunUntil(() => launcher.Popup != null));
+					launcher.Click(launcher.Button("Download update"));
+					Assert.Throws<Xunit.Sdk.XunitException>(() => launcher.RunUntil(() => launcher.Exited));
+				}
+				finally
+				{
+					System.Diagnostics.Process.Start("chattr", "-i " + strLocked).WaitForExit();
+				}
+				Assert.True(Directory.Exists(Path.Combine(strServerPath, "Projects", "Game")));
+			});
+		}
+
+		[Fact]
 		public void StartAnyway_WithoutMasterServer_StartsTheClientOffline()
 		{
 			Launcher.Run(delegate(Launcher launcher)
@@ -364,6 +399,37 @@ namespace CraftStudioLauncher.Tests
 
 				Assert.True(launcher.OnLoginPage);
 				Assert.Equal(NetPeerStatus.NotRunning, launcher.Get<MasterClient>("mMasterClient").Status);
+			});
+		}
+
+		[Fact]
+		public void Cancel_WhileCheckingForUpdates_StartsNoUpdate()
+		{
+			Launcher.Run(delegate(Launcher launcher)
+			{
+				// A web host that answers builds.json after Cancel, and nothing else
+				using (TcpListener web = new TcpListener(IPAddress.Loopback, 80))
+				{
+					web.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+					web.Start();
+					launcher.StartMasterServer();
+					launcher.Start();
+					launcher.LogIn("demo", "demo123");
+					TcpClient request;
+					do
+					{
+						Task<TcpClient> accept = web.AcceptTcpClientAsync();
+						Assert.True(launcher.RunUntil(() => accept.IsCompleted));
+						request = accept.Result;
+					}
+					while (!new StreamReader(request.GetStream()).ReadLine().Contains("/builds.json"));
+
+					launcher.Click(launcher.Button("Cancel"));
+					request.GetStream().Write(System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1\r\n\r\n<"));
+
+					Assert.False(launcher.RunUntil(() => launcher.Popup != null, 2000));
+					Assert.True(launcher.OnLoginPage);
+				}
 			});
 		}
 		#endregion

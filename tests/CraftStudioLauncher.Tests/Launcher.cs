@@ -215,7 +215,7 @@ namespace CraftStudioLauncher.Tests
 		}
 
 		// An installed package: an executable with a real assembly version (a copy of xunit's) and,
-		// for the client, a script that records its arguments
+		// for the client, a script that records its arguments one a line
 		public static string Version => AssemblyName.GetAssemblyName(typeof(FactAttribute).Assembly.Location).Version.ToString();
 
 		public static void InstallPackage(string _strFolder, string _strExe)
@@ -223,7 +223,7 @@ namespace CraftStudioLauncher.Tests
 			Directory.CreateDirectory(_strFolder);
 			File.Copy(typeof(FactAttribute).Assembly.Location, Path.Combine(_strFolder, _strExe + ".exe"), true);
 			if (_strExe == "CraftStudioClient")
-				File.WriteAllText(Path.Combine(_strFolder, _strExe), "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+				File.WriteAllText(Path.Combine(_strFolder, _strExe), "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
 		}
 
 		public static string WaitForFile(string _strPath)
