@@ -481,12 +481,12 @@ namespace CraftStudioLauncher
 			DownloadFile(
                 string.Format("http://launcher.example/files/{0}/CraftStudio.{1}", platformFolder, platformExt),
 				Strings.StatusDownloadingLauncherUpdate,
-				OnLaucherUpdateDownloadCompleted,
+				OnLauncherUpdateDownloadCompleted,
 				OnLauncherUpdateDownloadFailed
 			);
 		}
 
-		private void OnLaucherUpdateDownloadCompleted(string _strFilepath)
+		private void OnLauncherUpdateDownloadCompleted(string _strFilepath)
 		{
 			try
 			{
